@@ -66,7 +66,7 @@ namespace SoDCitizenSearch
         // the option cycles a fixed list (first value, the rest, then off).
         internal static void Cycle(string key, string[] values)
         {
-            if (Plugin.Mode.Value == SearchMode.Clues)
+            if (Plugin.Mode.Value == SearchMode.Detective)
             {
                 // The case is re-read on every tap. A trait with no evidence stays unpicked, and a
                 // second tap on a picked trait clears it.
