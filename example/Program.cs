@@ -18,6 +18,7 @@ var plugins = new List<Type> { typeof(SoDCitizenSearch.Plugin) };
 if (args.Contains("--rework"))
     plugins.Add(Assembly.Load("GovernmentDatabaseRework").GetType("GovernmentDatabaseRework.ReworkPlugin"));
 IL2CPPChainloader.Instance.Load("BepInEx", plugins);
+app.UpdateSearch();
 FrameLoop.Run(Host.Frames);
 string line;
 while ((line = Console.ReadLine()) != null)

@@ -268,7 +268,6 @@ public static class Game
             app.UpdateSearch();
         });
         Key(root, "Exit", new Vector2(560f, 320f), new Vector2(120f, 40f), () => root.gameObject.SetActive(false));
-        app.UpdateSearch();
         return app;
     }
 
