@@ -85,9 +85,10 @@ namespace SoDCitizenSearch
                         // Both age keys give the age group, the only age value search compares.
                         d["age"] = h.GetAgeGroup().ToString(); break;
                     case Evidence.DataKey.facialFeatures:
-                        // Facial evidence always records glasses, whatever feature the citizen
-                        // really has.
-                        d["face"] = "glasses"; break;
+                        // Facial evidence records the citizen's first facial feature, if any.
+                        if (des?.facialFeatures != null)
+                            foreach (var f in des.facialFeatures) { d["face"] = f.feature.ToString(); break; }
+                        break;
                     default: break;
                 }
             }

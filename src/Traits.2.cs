@@ -19,9 +19,8 @@ namespace SoDCitizenSearch
             ("AGE", "age", new[] { "youngAdult", "adult", "old" }),
             ("FACE", "face", new[] { "glasses", "beard", "moustache", "tattoo", "piercing", "scaring", "mole" }),
         };
-        private static (string Text, string Key, string[] Values)[] all;
         internal static (string Text, string Key, string[] Values)[] All =>
-            all ??= Base.Append(("SHOES", "shoes", ShoeSizes())).ToArray();
+            Base.Append(("SHOES", "shoes", ShoeSizes())).ToArray();
 
         private static string[] ShoeSizes()
         {

@@ -7,12 +7,10 @@ namespace SoDCitizenSearch
     // The searchable traits and how to read each one off a citizen.
     internal static class Traits
     {
-        private static (string label, string key, string[] values)[] all;
-
-        // The shoe rows are built from whoever lives in the city, so they
-        // hold every size in use.
+        // The shoe rows are built from whoever lives in the city at each read, so they
+        // hold every size in use, even after another city is loaded.
         internal static (string label, string key, string[] values)[] All =>
-            all ?? (all = Base.Append(("SHOES", "shoes", ShoeSizes())).ToArray());
+            Base.Append(("SHOES", "shoes", ShoeSizes())).ToArray();
 
         private static string[] ShoeSizes()
         {

@@ -39,6 +39,12 @@ public class JobTests
         Assert.Equal(new[] { "Done", "SEX MALE", "HEIGHT ANY", "BUILD ANY", "EYES ANY", "HAIR ANY", "STYLE ANY", "BLOOD ANY", "AGE ANY",
                              "GLASSES ANY", "FACIAL HAIR ANY", "SHOES ANY", "FROM CASE", "CLEAR", "DONE" }, Texts(App).SkipWhile(t => t != "Done"));
         Assert.Equal(new[] { "5", "6", "7", "8", "9", "10", "11", "12" }, Traits.All.Single(t => t.label == "SHOES").values);
+        // Read again once the city has changed, the shoe row holds the sizes of who lives there now.
+        var sized = City[0].descriptors;
+        var size = sized.shoeSize;
+        sized.shoeSize = 13;
+        Assert.Contains("13", Traits.All.Single(t => t.label == "SHOES").values);
+        sized.shoeSize = size;
         // The cloned cells type no letter, and the toggle cloned from Exit does not exit.
         Assert.Equal("", App.searchString);
         Assert.True(App.gameObject.activeInHierarchy);
