@@ -173,9 +173,8 @@ public class DatabaseApp : MonoBehaviour
     public void UpdateSearch()
     {
         var opts = new Il2CppSystem.Collections.Generic.List<ComputerOSMultiSelect.OSMultiOption>();
-        foreach (var c in CityData.Instance.citizenDirectory.OrderBy(c => c.surName).ThenBy(c => c.firstName))
-            if (c.GetCitizenName().Contains(searchString ?? "", StringComparison.OrdinalIgnoreCase))
-                opts.Add(new ComputerOSMultiSelect.OSMultiOption(c.surName + ", " + c.firstName, c));
+        foreach (var c in Game.Named(searchString))
+            opts.Add(new ComputerOSMultiSelect.OSMultiOption(c.surName + ", " + c.firstName, c));
         list.allOptions = opts;
         list.page = 0;
         list.SpawnList();
@@ -241,6 +240,11 @@ public static class Game
             CityData.Instance.citizenDirectory.Add(c);
         }
     }
+
+    // The citizens whose name holds the search, by surname then first name.
+    public static IEnumerable<Citizen> Named(string search) =>
+        CityData.Instance.citizenDirectory.Where(c => c.GetCitizenName().Contains(search ?? "", StringComparison.OrdinalIgnoreCase))
+            .OrderBy(c => c.surName).ThenBy(c => c.firstName);
 
     // A computer screen of 1280 by 720 with the database app on it: its list, the preview
     // ("DataDisplay"), an on-screen keyboard of keys A to Z and a bottom row, and an Exit button.

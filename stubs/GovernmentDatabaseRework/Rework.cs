@@ -1,7 +1,6 @@
 // Stand-in for the optional mod Government Database Rework, a plug-in of its own that takes the game's
 // database search over: a prefix on DatabaseApp.UpdateSearch keeps each list's matches in an AppState
 // and shows them itself. Only the members that the plug-in finds by reflection, and its own start.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -69,10 +68,7 @@ namespace GovernmentDatabaseRework
             var search = __instance.searchString ?? "";
             if (search != state.LastSearch)
             {
-                state.Matches = CityData.Instance.citizenDirectory
-                    .Where(c => c.GetCitizenName().Contains(search, StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(c => c.surName).ThenBy(c => c.firstName)
-                    .Select(c => new DirectoryEntry { Citizen = c }).ToList();
+                state.Matches = Game.Named(search).Select(c => new DirectoryEntry { Citizen = c }).ToList();
                 state.LastSearch = search;
                 state.PageIndex = 0;
                 state.LastResultCount = state.Matches.Count;
