@@ -6,13 +6,10 @@ using HarmonyLib;
 
 namespace SoDCitizenSearch
 {
-    [BepInPlugin("alnotra.sod.citizensearch", "Citizen Database Search", "1.1.6")]
+    [BepInPlugin("alnotra.sod.citizensearch", "Citizen Database Search", VER)]
     [BepInDependency("CalebScott.GovernmentDatabaseRework", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BasePlugin
     {
-        /// <summary>
-        /// Keep equal to the version in the attribute above.
-        /// </summary>
         public const string VER = "1.1.6";
         internal static ManualLogSource L;
         internal static ConfigEntry<SearchMode> Mode;
