@@ -140,11 +140,11 @@ internal static class Panel
 
         // Bounding rect of all keys in the keyboard's local space; this is the cell area when the
         // preview is not used.
-        var campo = Rect.MinMaxRect(keys.Min(r => r.xMin), keys.Min(r => r.yMin), keys.Max(r => r.xMax), keys.Max(r => r.yMax));
+        var keysRect = Rect.MinMaxRect(keys.Min(r => r.xMin), keys.Min(r => r.yMin), keys.Max(r => r.xMax), keys.Max(r => r.yMax));
 
         // A large enough preview is covered instead of the keyboard; cells then use two lines.
         var preview = Find(app.transform, "DataDisplay")?.TryCast<RectTransform>();
-        var area = campo;
+        var area = keysRect;
         Transform parent = kb;
         if (preview != null)
         {
@@ -183,15 +183,12 @@ internal static class Panel
         grt.anchoredPosition = Vector2.zero;
         st.Grid = grid;
 
-        var ac = new List<(string Label, string Trait, Action OnClick)>();
+        var actions = new List<(string Label, string Trait, Action OnClick)>();
         foreach (var (label, trait, values) in Traits.All)
         {
-            var vals = values;
-            // Copied into locals so each lambda captures its own trait and value list.
-            var key2 = trait;
-            ac.Add((label, key2, () => { Traits.Cycle(key2, vals); Changed(st); }));
+            actions.Add((label, trait, () => { Traits.Cycle(trait, values); Changed(st); }));
         }
-        ac.Add(("FROM CASE", "", () =>
+        actions.Add(("FROM CASE", "", () =>
         {
             // replace the choice with the open case's clues
             CaseClues.Read();
@@ -202,26 +199,26 @@ internal static class Panel
             }
             Changed(st);
         }));
-        ac.Add(("CLEAR", "", () => { Traits.Chosen.Clear(); Changed(st); }));
+        actions.Add(("CLEAR", "", () => { Traits.Chosen.Clear(); Changed(st); }));
         // The last cell closes the panel; its label says which view comes back.
-        ac.Add((st.TwoLines ? "DONE" : "KEYS", "", () => Toggle(st)));
+        actions.Add((st.TwoLines ? "DONE" : "KEYS", "", () => Toggle(st)));
 
         const int cols = 3;
         // Ceiling division: the trait cells plus three extra buttons fill rows of three, the last
         // row possibly short.
-        var rows = (ac.Count + cols - 1) / cols;
+        var rows = (actions.Count + cols - 1) / cols;
         var w = area.width / cols;
         var h = area.height / rows;
-        for (var i = 0; i < ac.Count; i++)
+        for (var i = 0; i < actions.Count; i++)
         {
             var col = i % cols;
             var row = i / cols;
-            var b = Clone(key, grt, "CitizenSearch" + ac[i].Label);
+            var b = Clone(key, grt, "CitizenSearch" + actions[i].Label);
             // Rows are laid from the top down because the area's y grows upward; each cell keeps
             // 92% of the column width and 84% of the row height as padding.
             Place(b, kb, new Rect(area.xMin + col * w + w * 0.04f, area.yMax - (row + 1) * h + h * 0.08f, w * 0.92f, h * 0.84f));
-            st.Cells.Add((b.GetComponentInChildren<TextMeshProUGUI>(true), ac[i].Label, ac[i].Trait));
-            Bind(b, ac[i].OnClick);
+            st.Cells.Add((b.GetComponentInChildren<TextMeshProUGUI>(true), actions[i].Label, actions[i].Trait));
+            Bind(b, actions[i].OnClick);
         }
 
         // The panel starts closed; Refresh still runs so labels are right on first open.
